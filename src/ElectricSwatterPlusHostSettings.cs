@@ -926,6 +926,19 @@ namespace WelteNia
     }
 
     /// <summary>
+    /// One registered setting, whatever its value type.
+    /// </summary>
+    internal interface ISetting
+    {
+        string Key { get; }
+        bool Live { get; }
+        bool Legacy { get; }
+        object LocalValue { get; }
+        bool IsValid(object value);
+        object Parse(string value);
+    }
+
+    /// <summary>
     /// Typed setting bound to a preferences entry. Value gives the effective value for the current
     /// session.
     /// </summary>

@@ -70,7 +70,7 @@ namespace WelteNia.Weapons
             if (WeaponDefinition.IsGun)
             {
                 // The validator limits AmmoMode to 0, 1 or 2.
-                ammoMode = settings.Register(category.CreateEntry("AmmoMode", 1, description: "Host setting, live. 0 = native ammo, 1 = infinite reserve with normal reload, 2 = infinite magazine without reload."), 0, v => v is >= 0 and <= 2);
+                ammoMode = settings.Register(category.CreateEntry("AmmoMode", 1, description: "Host setting, live. 0 = native ammo, 1 = infinite reserve with normal reload, 2 = infinite magazine without reload."), 0, v => v is >= 0 and <= 2, live: true);
                 spread = Float(category, "SpreadMultiplier", "Multiply the native shotgun hit-cone angle. Range 0.1-4.", .1f, 4);
                 reloadTime = Float(category, "ReloadTimeMultiplier", "Multiply reload animation, ammo insertion timing and reload cooldown together. Smaller = faster. Range 0.25-4.", .25f, 4);
             }
@@ -96,12 +96,12 @@ namespace WelteNia.Weapons
             showInfinity.OnEntryValueChanged.Subscribe((_, __) => WeaponDisplay.RequestRefresh());
         }
 
-        private static HostSetting<bool> Host(MelonPreferences_Category category, string key, bool initial, string description) => settings!.Register(category.CreateEntry(key, initial, description: "Host setting, live. " + description));
+        private static HostSetting<bool> Host(MelonPreferences_Category category, string key, bool initial, string description) => settings!.Register(category.CreateEntry(key, initial, description: "Host setting, live. " + description), false, live: true);
         /// <summary>
         /// Every float starts at 1, and the validator rejects NaN, infinities and values outside
         /// [minimum, maximum].
         /// </summary>
-        private static HostSetting<float> Float(MelonPreferences_Category category, string key, string description, float minimum = 0, float maximum = 10) => settings!.Register(category.CreateEntry(key, 1f, description: "Host setting, live for the next attack. 1 = native. " + description), 1, v => !float.IsNaN(v) && !float.IsInfinity(v) && v >= minimum && v <= maximum);
+        private static HostSetting<float> Float(MelonPreferences_Category category, string key, string description, float minimum = 0, float maximum = 10) => settings!.Register(category.CreateEntry(key, 1f, description: "Host setting, live for the next attack. 1 = native. " + description), 1, v => !float.IsNaN(v) && !float.IsInfinity(v) && v >= minimum && v <= maximum, live: true);
     }
 
     internal static class WeaponRuntime
