@@ -30,7 +30,6 @@ public sealed class Game
         Hub.s = new Hub();
         var data = Hub.s.dataman.ExcelDataManager;
         data.Items[2040] = new ItemEquipmentInfo { MasterID = 2040, MaxGauge = 3, SkillList = new[] { new EquipSkill { SkillMasterIDWithGauge = 10860 } } };
-        data.Items[1000] = new ItemEquipmentInfo { MasterID = 1000, MaxGauge = 3, SkillList = new[] { new EquipSkill { SkillMasterIDWithGauge = 10860 } } };
         data.Skills[10860] = new SkillInfo { MasterID = 10860, MaxRange = 3, AllowRange = 4 };
         data.Skills[10100] = new SkillInfo { MasterID = 10100, MaxRange = 3, AllowRange = 4 };
         data.SkillSequences[1] = new SkillSequenceInfo { MasterID = 1, Damage = 10 };
