@@ -352,12 +352,12 @@ namespace WelteNia
                 throw new FormatException("Settings snapshot exceeds the Steam metadata limit.");
             }
 
+            // The extended payload starts at revision 1, so a client still at revision 0 accepts
+            // it. It is built first, so an oversized one leaves no snapshot to publish.
+            this.modernPayload = this.BuildModern(values, 1);
             this.hostPayload = legacy;
             this.snapshot = values;
-            // The extended payload starts at revision 1, so a client still at revision 0 accepts
-            // it.
             this.modernRevision = 1;
-            this.modernPayload = this.BuildModern(values, this.modernRevision);
         }
 
         /// <summary>
