@@ -1,4 +1,4 @@
-[assembly: MelonLoader.MelonInfo(typeof(WelteNia.ElectricSwatterPlusMod), "ElectricSwatterPlus", "1.0.0", "WelteNia")]
+[assembly: MelonLoader.MelonInfo(typeof(WelteNia.ElectricSwatterPlusMod), WelteNia.Weapons.WeaponDefinition.Name, "1.0.0", "WelteNia")]
 
 namespace WelteNia
 {

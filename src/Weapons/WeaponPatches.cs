@@ -63,8 +63,8 @@ namespace WelteNia.Weapons
             // Makes Initialize idempotent; a second run would otherwise create the entries and
             // subscriptions again.
             if (settings != null) return;
-            var category = MelonPreferences.CreateCategory("ElectricSwatterPlus");
-            settings = new HostSettings("ElectricSwatterPlus");
+            var category = MelonPreferences.CreateCategory(WeaponDefinition.Name);
+            settings = new HostSettings(WeaponDefinition.Name);
             enabled = Host(category, "Enabled", true, "Enable this weapon's changes. Clients use native behavior when the host does not have this mod.");
             unbreakable = Host(category, "Unbreakable", WeaponDefinition.IsBat, "Prevent combat durability loss for this weapon. Repairs and save values remain native.");
             if (WeaponDefinition.IsGun)
@@ -452,7 +452,7 @@ namespace WelteNia.Weapons
             // current speed is safer than stomping their change with our stale remembered value.
             if (track.Animator == null) return;
             if (Mathf.Approximately(track.Animator.speed, track.Applied)) track.Animator.speed = track.Before;
-            else MelonLogger.Warning($"[ElectricSwatterPlus] Reload animation speed changed externally; preserving current speed {track.Animator.speed}.");
+            else MelonLogger.Warning($"[{WeaponDefinition.Name}] Reload animation speed changed externally; preserving current speed {track.Animator.speed}.");
         }
 
         /// <summary>
