@@ -398,7 +398,7 @@ namespace WelteNia
         {
             // Becomes true only after ownership is confirmed. An exception from the owner query
             // therefore revokes authority, while a later publish failure keeps it.
-            var previous = false;
+            var confirmed = false;
             try
             {
             EnsureCallback();
@@ -419,7 +419,7 @@ namespace WelteNia
 
             var recovered = !this.authorityValid;
             this.authorityValid = true;
-            previous = true;
+            confirmed = true;
             if (recovered)
             {
                 MelonLogger.Msg("[" + this.modId + "] Pinned lobby authority recovered; frozen settings retained.");
@@ -449,7 +449,7 @@ namespace WelteNia
             }
             catch (Exception exception)
             {
-                this.authorityValid = previous;
+                this.authorityValid = confirmed;
                 this.Warn(
                     "Refresh lobby settings failed; frozen session settings retained: " +
                     exception.GetType().Name + ": " + exception.Message);
