@@ -1,5 +1,5 @@
 // Stand-in for the host game's own assembly (not rebuilt): the members that the mod calls or patches, each with the
-// plain native behaviour that lets the mod's jobs show, and no more. The caller fills the data through Hub.s.
+// plain native behaviour that lets the mod's features show, and no more. The caller fills the data through Hub.s.
 using Bifrost.ConstEnum;
 using Bifrost.Cooked;
 using Mimic;
